@@ -140,7 +140,7 @@ namespace Velritec.PaprikasShop
             int added = list != null ? ExtraSlots.Add(list, Plugin.SlotMultiplier.Value) : 0;
             Plugin.Log.LogInfo("Paprika's Shop : emplacements d'origine " + before + ", ajoutés " + added + ".");
             // Tallies volumes per size type. The sorted dictionary keeps the logged order stable.
-            var sortie = new System.Collections.Generic.SortedDictionary<string, int>();
+            var sortie = new SortedDictionary<string, int>();
             if (list != null)
                 foreach (var v in list)
                 {
@@ -148,7 +148,7 @@ namespace Velritec.PaprikasShop
                     string t = v.itemVolume.ToString();
                     int prev; sortie[t] = sortie.TryGetValue(t, out prev) ? prev + 1 : 1;
                 }
-            var parts = new System.Collections.Generic.List<string>();
+            var parts = new List<string>();
             foreach (var kv in sortie) parts.Add(kv.Key + "=" + kv.Value);
             Plugin.Log.LogInfo("Paprika's Shop : " + (list != null ? list.Count : 0) + " emplacements (" + string.Join(", ", parts.ToArray()) + ").");
             // Counters restart whenever volumes are gathered, so the PopulateDone log covers
@@ -184,7 +184,7 @@ namespace Velritec.PaprikasShop
     [HarmonyPatch]
     internal static class PopulateDone
     {
-        static System.Reflection.MethodBase TargetMethod()
+        static MethodBase TargetMethod()
         {
             // Picks the method of this name that takes exactly one parameter. Any other overloads
             // are passed over.
