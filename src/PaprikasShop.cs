@@ -140,16 +140,16 @@ namespace Velritec.PaprikasShop
             int added = list != null ? ExtraSlots.Add(list, Plugin.SlotMultiplier.Value) : 0;
             Plugin.Log.LogInfo("Paprika's Shop : emplacements d'origine " + before + ", ajoutés " + added + ".");
             // Tallies volumes per size type. The sorted dictionary keeps the logged order stable.
-            var sortie = new SortedDictionary<string, int>();
+            var perType = new SortedDictionary<string, int>();
             if (list != null)
                 foreach (var v in list)
                 {
                     if (v == null) continue;
                     string t = v.itemVolume.ToString();
-                    int prev; sortie[t] = sortie.TryGetValue(t, out prev) ? prev + 1 : 1;
+                    int prev; perType[t] = perType.TryGetValue(t, out prev) ? prev + 1 : 1;
                 }
             var parts = new List<string>();
-            foreach (var kv in sortie) parts.Add(kv.Key + "=" + kv.Value);
+            foreach (var kv in perType) parts.Add(kv.Key + "=" + kv.Value);
             Plugin.Log.LogInfo("Paprika's Shop : " + (list != null ? list.Count : 0) + " emplacements (" + string.Join(", ", parts.ToArray()) + ").");
             // Counters restart whenever volumes are gathered, so the PopulateDone log covers
             // spawns since that point.
