@@ -150,7 +150,7 @@ namespace Velritec.PaprikasShop
                 }
             var parts = new List<string>();
             foreach (var kv in perType) parts.Add(kv.Key + "=" + kv.Value);
-            Plugin.Log.LogInfo("Paprika's Shop : " + (list != null ? list.Count : 0) + " emplacements (" + string.Join(", ", parts.ToArray()) + ").");
+            Plugin.Log.LogInfo("Paprika's Shop : " + (list != null ? list.Count : 0) + " emplacements (" + string.Join(", ", parts) + ").");
             // Counters restart whenever volumes are gathered, so the PopulateDone log covers
             // spawns since that point.
             SpawnCount.Reset();
