@@ -146,32 +146,21 @@ namespace UnityEngine
         public float distance;
     }
 
-    public class Collider : Component
-    {
-        public bool isTrigger;
-    }
-
     /// <summary>
-    /// A box standing on the axes around the object's position plus center; rotation is not applied.
+    /// A solid box standing on the axes around the object's position; rotation is not applied.
     /// </summary>
-    public class BoxCollider : Collider
+    public class BoxCollider : Component
     {
-        public Vector3 center;
         public Vector3 size = new Vector3(1f, 1f, 1f);
-        internal Vector3 Min => transform.position + center - size * 0.5f;
-        internal Vector3 Max => transform.position + center + size * 0.5f;
+        internal Vector3 Min => transform.position - size * 0.5f;
+        internal Vector3 Max => transform.position + size * 0.5f;
     }
 
     /// <summary>
-    /// Layer masks are taken as all layers, the only mask the plugin passes.
+    /// Layer masks are taken as all layers and triggers as ignored, the only ones the plugin passes.
     /// </summary>
     public static class Physics
     {
-        static IEnumerable<BoxCollider> Boxes(QueryTriggerInteraction q)
-        {
-            return Object.FindObjectsOfType<BoxCollider>().Where(b => !(b.isTrigger && q == QueryTriggerInteraction.Ignore));
-        }
-
         /// <summary>
         /// Finds the nearest box face the ray enters within maxDistance (slab test); a ray that
         /// starts inside a box does not hit it.
@@ -180,7 +169,7 @@ namespace UnityEngine
         {
             hitInfo = new RaycastHit { distance = float.PositiveInfinity };
             var dir = direction.normalized;
-            foreach (var b in Boxes(queryTriggerInteraction))
+            foreach (var b in Object.FindObjectsOfType<BoxCollider>())
             {
                 float near = float.NegativeInfinity, far = float.PositiveInfinity;
                 for (int i = 0; i < 3; i++)
@@ -205,7 +194,7 @@ namespace UnityEngine
         /// </summary>
         public static bool CheckSphere(Vector3 position, float radius, int layerMask, QueryTriggerInteraction queryTriggerInteraction)
         {
-            foreach (var b in Boxes(queryTriggerInteraction))
+            foreach (var b in Object.FindObjectsOfType<BoxCollider>())
             {
                 float d = 0f;
                 for (int i = 0; i < 3; i++)
